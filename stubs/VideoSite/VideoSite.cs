@@ -63,9 +63,10 @@ public static class VideoSite
                 content.CopyTo(tls);
             }
         }
-        catch (IOException)
+        catch (Exception)
         {
-            // The client may close before the whole file is sent, as the host does for one over its limit.
+            // A client that leaves early, as the host does for a file over its limit, or that refuses the
+            // certificate, ends only its own connection.
         }
     }
 
