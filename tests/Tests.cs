@@ -9,7 +9,7 @@ public class Tests
 {
     const string Media = "https://videos.example/media/";
     static readonly string Root = Path.GetFullPath(AppContext.BaseDirectory + "../../../../");
-    static readonly string Setup = Root + "001_part/bin/Debug/net48/Setup.exe", Host = Root + "002_part/bin/Debug/net48/MediaHost.exe";
+    static readonly string Setup = Root + "Setup/bin/Debug/net48/Setup.exe", Host = Root + "MediaHost/bin/Debug/net48/MediaHost.exe";
     static readonly string Site = Directory.CreateTempSubdirectory().FullName;
     static readonly byte[] Clip = RandomNumberGenerator.GetBytes(1 << 20);
     static readonly string Proxy;
