@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using Microsoft.Win32;
 
 internal static class Setup {
@@ -13,8 +12,7 @@ internal static class Setup {
       string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrinoTix", "MediaHost");
       Directory.CreateDirectory(root);
       string executable = Path.Combine(root, "BrinoTixMediaHost.exe");
-      var asm = typeof(Setup).Assembly;
-      using (var input = asm.GetManifestResourceStream("MediaHost"))
+      using (var input = typeof(Setup).Assembly.GetManifestResourceStream("MediaHost"))
       using (var output = File.Create(executable)) input.CopyTo(output);
       string manifest = Path.Combine(root, HostName + ".json");
       var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
